@@ -56,6 +56,7 @@ internal class Bridge {
     // Flag 0x30000 selects a function callback, so the delegate is kept in a static field to stay
     // reachable while the driver holds a pointer to it.
     IntPtr handle; Check(midiInOpen(out handle,id,callback,UIntPtr.Zero,0x30000));
+    Console.CancelKeyPress+=delegate{stopping=true;midiInReset(handle);midiInClose(handle);};
     // Four 4096-byte buffers are queued so long messages can still be received while one is being
     // copied out in the callback.
     for(int i=0;i<4;i++){Header h=new Header{data=Marshal.AllocHGlobal(4096),length=4096,extra=new UIntPtr[8]};var p=Marshal.AllocHGlobal(Marshal.SizeOf(typeof(Header)));Marshal.StructureToPtr(h,p,false);
