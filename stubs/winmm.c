@@ -35,7 +35,8 @@ uint32_t midiInGetNumDevs(void) {
 uint32_t midiInGetDevCapsW(uintptr_t id, Caps *caps, uint32_t size) {
   char path[4096];
   if (!device_path(id, path, sizeof path)) return 2;
-  const char *name = strrchr(path, '/') ? strrchr(path, '/') + 1 : path;
+  char *name = strrchr(path, '/');
+  name = name ? name + 1 : path;
   memset(caps, 0, sizeof *caps);
   for (int i = 0; i < 31 && name[i]; i++) caps->name[i] = (unsigned char)name[i];
   return 0;
