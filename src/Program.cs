@@ -42,7 +42,7 @@ internal class Bridge {
         // other status, including channel messages, gets 0 and is dropped.
         int count=status==0xF1||status==0xF3?2:status==0xF2?3:status>=0xF8?1:0;
         // The packed message holds its first byte in the lowest 8 bits, so data[i] is byte i; for
-        // F2 with raw 0x00341 2F2 this gives [242,18,52] in arrival order.
+        // F2 with raw 0x003412F2 this gives [242,18,52] in arrival order.
         if(count>0){var data=new int[count];for(int i=0;i<count;i++)data[i]=(int)((raw>>(8*i))&0xFF);Emit(new{type="midi",data=data});}
       } else if(message==0x3C4){ // MIM_LONGDATA
         IntPtr hp=new IntPtr((long)p1.ToUInt64()); var h=(Header)Marshal.PtrToStructure(hp,typeof(Header));
